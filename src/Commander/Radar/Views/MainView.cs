@@ -60,7 +60,7 @@ namespace Commander.Radar.Views
 				VirindiViewService.XMLParsers.Decal3XMLParser parser = new VirindiViewService.XMLParsers.Decal3XMLParser();
 				// The control names looked up below must match the names in this embedded layout
 				// resource; a missing name makes the cast yield null and the first use throws.
-				parser.ParseFromResource("Commander.Radar.Views.MainView.xml", ref properties, ref controls);
+				parser.ParseFromResource("Commander.Radar.Views.MainView.xml", out properties, out controls);
 
 				properties.Title = GetPluginName();
 				properties.Icon = GetIcon();
