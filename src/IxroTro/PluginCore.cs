@@ -92,6 +92,8 @@ namespace IxroTro
                 Core.WorldFilter.CreateObject -= new EventHandler<CreateObjectEventArgs>(WorldFilter_CreateObject);
                 Core.WorldFilter.ReleaseObject -= new EventHandler<ReleaseObjectEventArgs>(WorldFilter_ReleaseObject);
                 Core.ItemDestroyed -= new EventHandler<ItemDestroyedEventArgs>(Core_ItemDestroyed);
+                Core.ItemSelected -= new EventHandler<ItemSelectedEventArgs>(Core_ItemSelected);
+                Core.CommandLineText -= new EventHandler<ChatParserInterceptEventArgs>(Core_CommandLineText);
 
                 Form.Dispose();
                 Form = null;
@@ -278,7 +280,7 @@ namespace IxroTro
 
             if (e.Text.Equals("/radar !Reload", StringComparison.OrdinalIgnoreCase))
             {
-                MySetting = DB.GetSetting();
+                MySetting.Entries = DB.GetSetting().Entries;
                 ReloadSetting();
                 Rescan();
                 Host.Actions.AddChatText("[Radar] Reloaded", 5);
@@ -614,7 +616,7 @@ namespace IxroTro
 
         private void Reload_Hit(object sender, EventArgs e)
         {
-            MySetting = DB.GetSetting();
+            MySetting.Entries = DB.GetSetting().Entries;
             ReloadSetting();
             Rescan();
             Host.Actions.AddChatText("[Radar] Reloaded Setting", 5);
@@ -938,7 +940,7 @@ namespace IxroTro
             {
                 HudList.HudListRowAccessor row = null;
 
-                for (int i = 0; i < Form.DefinedList.RowCount; i++)
+                for (int i = Form.DefinedList.RowCount - 1; i >= 0; i--)
                 {
                     bool remove = true;
                     row = Form.DefinedList[i];
@@ -968,7 +970,7 @@ namespace IxroTro
                     }
                 }
 
-                for (int i = 0; i < Form.MonsterList.RowCount; i++)
+                for (int i = Form.MonsterList.RowCount - 1; i >= 0; i--)
                 {
                     bool remove = true;
                     row = Form.MonsterList[i];
@@ -990,7 +992,7 @@ namespace IxroTro
                         Form.MonsterList.RemoveRow(i);
                 }
 
-                for (int i = 0; i < Form.CorpseList.RowCount; i++)
+                for (int i = Form.CorpseList.RowCount - 1; i >= 0; i--)
                 {
                     bool remove = true;
                     row = Form.CorpseList[i];
@@ -1012,7 +1014,7 @@ namespace IxroTro
                         Form.CorpseList.RemoveRow(i);
                 }
 
-                for (int i = 0; i < Form.PortalList.RowCount; i++)
+                for (int i = Form.PortalList.RowCount - 1; i >= 0; i--)
                 {
                     bool remove = true;
                     row = Form.PortalList[i];
@@ -1034,7 +1036,7 @@ namespace IxroTro
                         Form.PortalList.RemoveRow(i);
                 }
 
-                for (int i = 0; i < Form.NPCList.RowCount; i++)
+                for (int i = Form.NPCList.RowCount - 1; i >= 0; i--)
                 {
                     bool remove = true;
                     row = Form.NPCList[i];
@@ -1056,7 +1058,7 @@ namespace IxroTro
                         Form.NPCList.RemoveRow(i);
                 }
 
-                for (int i = 0; i < Form.PlayerList.RowCount; i++)
+                for (int i = Form.PlayerList.RowCount - 1; i >= 0; i--)
                 {
                     bool remove = true;
                     row = Form.PlayerList[i];

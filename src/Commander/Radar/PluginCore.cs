@@ -55,7 +55,7 @@ namespace Commander.Radar
         private bool UseAlerts;
         /// <summary>
         /// Cached user-defined match rules. IsUserDefined reads this cache, so any change in DB
-        /// only takes effect after ReloadSetting refreshes it.
+        /// only takes effect once the cache is read again (ReloadSetting, or a rule delete).
         /// </summary>
         private Entry[] Entries;
         /// <summary>
@@ -723,6 +723,7 @@ namespace Commander.Radar
                     int id = int.Parse(((HudStaticText)Form.SettingList[row][4]).Text);
                     hl.RemoveRow(row);
                     DB.DeleteEntry(id);
+                    Entries = DB.GetEntries();
                     Refresh();
                 }
             }
@@ -1188,7 +1189,7 @@ namespace Commander.Radar
             try
             {
                 HudList.HudListRowAccessor row = null;
-                for (int i = 0; i < Form.DefinedList.RowCount; i++)
+                for (int i = Form.DefinedList.RowCount - 1; i >= 0; i--)
                 {
                     bool remove = true;
                     row = Form.DefinedList[i];
@@ -1215,7 +1216,7 @@ namespace Commander.Radar
                     }
                 }
 
-                for (int i = 0; i < Form.MonsterList.RowCount; i++)
+                for (int i = Form.MonsterList.RowCount - 1; i >= 0; i--)
                 {
                     bool remove = true;
                     row = Form.MonsterList[i];
@@ -1236,7 +1237,7 @@ namespace Commander.Radar
                     }
                 }
 
-                for (int i = 0; i < Form.CorpseList.RowCount; i++)
+                for (int i = Form.CorpseList.RowCount - 1; i >= 0; i--)
                 {
                     bool remove = true;
                     row = Form.CorpseList[i];
@@ -1257,7 +1258,7 @@ namespace Commander.Radar
                     }
                 }
 
-                for (int i = 0; i < Form.PortalList.RowCount; i++)
+                for (int i = Form.PortalList.RowCount - 1; i >= 0; i--)
                 {
                     bool remove = true;
                     row = Form.PortalList[i];
@@ -1278,7 +1279,7 @@ namespace Commander.Radar
                     }
                 }
 
-                for (int i = 0; i < Form.NPCList.RowCount; i++)
+                for (int i = Form.NPCList.RowCount - 1; i >= 0; i--)
                 {
                     bool remove = true;
                     row = Form.NPCList[i];
@@ -1299,7 +1300,7 @@ namespace Commander.Radar
                     }
                 }
 
-                for (int i = 0; i < Form.PlayerList.RowCount; i++)
+                for (int i = Form.PlayerList.RowCount - 1; i >= 0; i--)
                 {
                     bool remove = true;
                     row = Form.PlayerList[i];
