@@ -45,7 +45,7 @@ namespace Decal.Adapter
 
         private PluginBase Plugin;
 
-        public PluginHost Host { get; private set; }
+        internal PluginHost Host { get; private set; }
         public HooksWrapper Actions { get; private set; }
         public CharacterFilter CharacterFilter { get; private set; }
         public WorldFilter WorldFilter { get; private set; }

@@ -51,7 +51,7 @@ namespace Decal.Adapter.Wrappers
     {
         public event EventHandler LoginComplete;
 
-        public CharacterFilter() { Name = "LoginNotComplete"; }
+        internal CharacterFilter() { Name = "LoginNotComplete"; }
 
         public int Id { get; private set; }
         public string Name { get; private set; }
@@ -71,7 +71,9 @@ namespace Decal.Adapter.Wrappers
         private Dictionary<int, WorldObject> Objects = new Dictionary<int, WorldObject>();
 
         public event EventHandler<CreateObjectEventArgs> CreateObject;
+#pragma warning disable 67 // only IxroTro's unjoined Trackers listen; nothing here changes objects
         public event EventHandler<ChangeObjectEventArgs> ChangeObject;
+#pragma warning restore 67
         public event EventHandler<MoveObjectEventArgs> MoveObject;
         public event EventHandler<ReleaseObjectEventArgs> ReleaseObject;
 
@@ -104,11 +106,6 @@ namespace Decal.Adapter.Wrappers
         {
             Objects[obj.Id] = obj;
             if (CreateObject != null) CreateObject(this, new CreateObjectEventArgs(obj));
-        }
-
-        public void Change(WorldObject obj)
-        {
-            if (ChangeObject != null) ChangeObject(this, new ChangeObjectEventArgs(obj));
         }
 
         public void Move(int id, double northSouth, double eastWest)
