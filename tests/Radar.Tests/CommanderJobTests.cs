@@ -1,8 +1,11 @@
 using System.Drawing;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Windows.Forms;
 using Commander.Radar.Data;
+using Commander.Radar.Views;
+using Decal.Adapter;
 using Decal.Adapter.Wrappers;
 using VirindiViewService.Controls;
 using Xunit;
@@ -120,7 +123,10 @@ namespace Radar.Tests
                 Assert.True(Alerting(s));
                 s.Wait(1100);
 
+                s.Create(101, ObjectClass.Monster, "Drudge Two");
                 s.Core.WorldFilter.Release(100);
+                s.Core.Destroy(101);
+                Assert.Empty(s.Markers());
                 Assert.False(Alerting(s));
             }
         }
@@ -207,7 +213,7 @@ namespace Radar.Tests
                 Assert.Contains("[Radar] Key: 5, 10", s.ChatLines);
                 Assert.Contains("[Radar] Key: 1, hello", s.ChatLines);
                 string dump = File.ReadAllText(Assert.Single(Session.Files("Dump")));
-                Assert.Contains("<Name>Name: Drudge Skulker</Name>", dump);
+                Assert.Contains("<Name>Drudge Skulker</Name>", dump);
                 Assert.Contains("<NorthSouth>1.5</NorthSouth>", dump);
             }
         }
@@ -270,15 +276,18 @@ namespace Radar.Tests
             using (Session s = Session.Commander())
             {
                 s.Login();
+                s.Control<HudCheckBox>("Mark").Checked = true;
                 s.AddRule("drudge");
                 s.AddRule("", "Npc");
                 s.Create(100, ObjectClass.Monster, "Drudge A");
                 s.Create(101, ObjectClass.Monster, "Drudge B");
                 s.Create(102, ObjectClass.Npc, "Crier");
+                s.List("DefinedList").ClickCell(1, 4);
                 s.List("SettingList").ClickCell(1, 3);
                 Assert.Equal(new[] { "Npc" }, s.Names("SettingList"));
                 Assert.DoesNotContain("drudge", s.SettingFile);
                 Assert.Equal(new[] { "Crier" }, s.Names("DefinedList"));
+                Assert.Equal(new[] { 102 }, s.Markers());
             }
         }
 
@@ -345,6 +354,11 @@ namespace Radar.Tests
                 Assert.Equal(310, s.List("MonsterList").ColumnWidths[1]);
                 UI saved = new XMLRepository().GetUI("Frostfell", "Bob");
                 Assert.Equal(new[] { 500, 400, 30, 40 }, new[] { saved.Width, saved.Height, saved.X, saved.Y });
+
+                // A view opened with a saved size is laid out for it at once.
+                PluginHost host = (PluginHost)typeof(PluginBase).GetProperty("Host", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(s.Plugin);
+                using (MainView restored = new MainView(host, new XMLRepository(), saved))
+                    Assert.Equal(new Rectangle(0, 0, 500, 250), ((HudFixedLayout)restored.View.Controls["SettingLayout"]).GetControlRect(restored.SettingList));
             }
         }
 
@@ -384,9 +398,15 @@ namespace Radar.Tests
             using (Session s = Session.Commander())
             {
                 s.Login();
+                s.AddRule("bat");
+                s.Control<HudCheckBox>("Mark").Checked = true;
+                s.Control<HudCheckBox>("Pointer").Checked = true;
+                s.Create(10, ObjectClass.Monster, "Bat");
+                s.List("DefinedList").ClickCell(0, 1);
                 Timer refresher = s.Field<Timer>("Refresher");
                 s.Unload();
                 Assert.False(refresher.Enabled);
+                Assert.Empty(s.Core.D3DService.Shown);
                 Assert.DoesNotContain(s.View, VirindiViewService.HudView.OpenViews);
                 Assert.False(s.Core.Say("/radar Help"));
                 s.Create(10, ObjectClass.Monster, "Bat");

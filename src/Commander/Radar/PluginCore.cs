@@ -115,6 +115,10 @@ namespace Commander.Radar
                 Beeper = null;
 
                 Refresher.Stop();
+                Refresher.Tick -= new System.EventHandler( Refresher_Tick );
+                foreach ( D3DObj shape in Shapes.Values ) { shape.Dispose(); }
+                Shapes.Clear();
+                if ( PointArrow != null ) { PointArrow.Dispose(); PointArrow = null; }
                 Core.ItemSelected -= new EventHandler<ItemSelectedEventArgs>( Core_ItemSelected );
                 Core.ContainerOpened -= new EventHandler<ContainerOpenedEventArgs>( Core_ContainerOpened );
                 Core.CommandLineText -= new EventHandler<ChatParserInterceptEventArgs>( Core_CommandLineText );
@@ -167,7 +171,7 @@ namespace Commander.Radar
                 Array.Sort<ObjectClass>( arr, delegate( ObjectClass x, ObjectClass y ) { return x.ToString().CompareTo( y.ToString() ); } );
                 foreach ( ObjectClass obj in arr )
                 {
-                    Form.ObjClass.AddItem( obj.ToString(), obj.GetTypeCode() );
+                    Form.ObjClass.AddItem( obj.ToString(), obj );
                 }
                 Form.DefinedList.Click += new HudList.delClickedControl( TrackerList_Click );
                 Form.MonsterList.Click += new HudList.delClickedControl( TrackerList_Click );
@@ -506,9 +510,9 @@ namespace Commander.Radar
                 RemoveWorldObject(e.Released.Id, Form.NPCList);
                 RemoveWorldObject(e.Released.Id, Form.PlayerList);
 
-                // The marker is only dropped from the map here, not disposed.
                 if (Shapes.ContainsKey(e.Released.Id))
                 {
+                    Shapes[e.Released.Id].Dispose();
                     Shapes.Remove(e.Released.Id);
                 }
 
@@ -544,6 +548,7 @@ namespace Commander.Radar
 
                 if (Shapes.ContainsKey(e.ItemGuid))
                 {
+                    Shapes[e.ItemGuid].Dispose();
                     Shapes.Remove(e.ItemGuid);
                 }
 
@@ -1332,6 +1337,7 @@ namespace Commander.Radar
                 foreach (int key in keys)
                 {
                     if (!Core.Actions.IsValidObject(key) || !IsUserDefined(Core.WorldFilter[key])){
+                        Shapes[key].Dispose();
                         Shapes.Remove(key);
                     }
                 }

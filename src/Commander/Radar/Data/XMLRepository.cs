@@ -416,7 +416,7 @@ namespace Commander.Radar.Data {
                         // Name
                         this.AddChatText(string.Format("Name: {0}", obj.Name));
                         writer.WriteStartElement("Name");
-                        writer.WriteString(string.Format("Name: {0}", obj.Name == null ? string.Empty : obj.Name));
+                        writer.WriteString(obj.Name == null ? string.Empty : obj.Name);
                         writer.WriteEndElement();
                         // ActiveSpellCount
                         if (obj.ActiveSpellCount > 0) {

@@ -119,8 +119,11 @@ namespace Commander.Radar.Views
 					View.Location = new Point(u.X, u.Y);
 
 				// The handler is attached last, after the saved size is applied, so setting Width
-				// and Height above does not run the layout code before every control is looked up.
+				// and Height above does not run the layout code twice; it is run once here instead
+				// so that a restored size lays the controls out.
 				View.Resize += new EventHandler(View_Resize);
+				if (u.Width > 0 || u.Height > 0)
+					View_Resize(View, EventArgs.Empty);
 			}
 			catch (Exception ex) 
             { 
