@@ -87,6 +87,17 @@ namespace IxroTro
                 DB.SaveSetting(MySetting);
                 
                 Refresher.Stop();
+                Refresher.Dispose();
+                foreach (D3DObj d3dobj in Shapes.Values)
+                    d3dobj.Dispose();
+                Shapes.Clear();
+
+                if (PointArrow != null)
+                {
+                    PointArrow.Dispose();
+                    PointArrow = null;
+                }
+
                 CoreManager.Current.PluginInitComplete -= new EventHandler<EventArgs>(Current_PluginInitComplete);
                 Core.CharacterFilter.LoginComplete -= new EventHandler(CharacterFilter_LoginComplete);
                 Core.WorldFilter.CreateObject -= new EventHandler<CreateObjectEventArgs>(WorldFilter_CreateObject);
@@ -140,7 +151,7 @@ namespace IxroTro
                 // Items are stored as enum names. IsUserDefined compares
                 // obj.ObjectClass.ToString() with the stored text, so the two must stay identical.
                 foreach (ObjectClass objClass in Enum.GetValues(typeof(ObjectClass)))
-                    Form.ObjClass.AddItem(objClass.ToString(), objClass.GetTypeCode());
+                    Form.ObjClass.AddItem(objClass.ToString(), objClass);
 
                 // All six tracker lists share one click handler, so their columns must match: 0
                 // icon, 1 name, 2 coordinates, 3 distance, 4 remove image, 5 hidden id.
@@ -348,7 +359,10 @@ namespace IxroTro
                 RemoveWorldObject(e.Released.Id, Form.PortalList);
 
                 if (Shapes.ContainsKey(e.Released.Id))
+                {
+                    Shapes[e.Released.Id].Dispose();
                     Shapes.Remove(e.Released.Id);
+                }
 
                 if (e.Released.Id == LastSelected && PointArrow != null)
                 {
@@ -380,7 +394,10 @@ namespace IxroTro
                 RemoveWorldObject(e.ItemGuid, Form.PortalList);
 
                 if (Shapes.ContainsKey(e.ItemGuid))
+                {
+                    Shapes[e.ItemGuid].Dispose();
                     Shapes.Remove(e.ItemGuid);
+                }
 
                 if (e.ItemGuid == LastSelected && PointArrow != null)
                 {
@@ -683,8 +700,8 @@ namespace IxroTro
                     ((HudStaticText)row[5]).Text = obj.Id.ToString();
                     ((HudStaticText)row[5]).Visible = false;
 
-                    // Only DefinedList rows announce themselves in chat and get a marker. Before
-                    // login, the chat line is queued in PreFound.
+                    // Only DefinedList rows announce themselves in chat and, while markers are on,
+                    // get a marker. Before login, the chat line is queued in PreFound.
                     if (hl.Equals(Form.DefinedList))
                     {
                         if (Init)
@@ -693,16 +710,17 @@ namespace IxroTro
                         else
                             PreFound.Add("[Radar] Detected: " + obj.Name);
 
-                        D3DObj d3dobj = Core.D3DService.MarkObjectWithShape(obj.Id, D3DShape.VerticalArrow, System.Drawing.Color.LightGreen.ToArgb());
-                        d3dobj.Scale((float)2);
-                        d3dobj.PBounce = 1;
-                        d3dobj.Autoscale = false;
-                        d3dobj.HBounce = 1;
-                        d3dobj.Visible = true;
-
-                        // The marker is stored in Shapes only while markers are on.
+                        // The marker is made and stored in Shapes only while markers are on.
                         if (UserMarkers && !Shapes.ContainsKey(obj.Id))
+                        {
+                            D3DObj d3dobj = Core.D3DService.MarkObjectWithShape(obj.Id, D3DShape.VerticalArrow, System.Drawing.Color.LightGreen.ToArgb());
+                            d3dobj.Scale((float)2);
+                            d3dobj.PBounce = 1;
+                            d3dobj.Autoscale = false;
+                            d3dobj.HBounce = 1;
+                            d3dobj.Visible = true;
                             Shapes.Add(obj.Id, d3dobj);
+                        }
                     }
                 }
 
@@ -1100,7 +1118,10 @@ namespace IxroTro
                     }
 
                     if (remove)
+                    {
+                        Shapes[id].Dispose();
                         Shapes.Remove(id);
+                    }
                 }
 
                 // Drops the arrow once the targeted object is no longer valid.

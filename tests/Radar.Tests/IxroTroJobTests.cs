@@ -33,6 +33,7 @@ namespace Radar.Tests
             {
                 CommanderJobTests.AssertWindow(s, "IxroTro v1.0");
                 Assert.Equal(new Rectangle(10, 20, 400, 350), new Rectangle(s.View.Location, new Size(s.View.Width, s.View.Height)));
+                Assert.Equal(new Rectangle(0, 0, 400, 200), s.Control<HudFixedLayout>("SettingLayout").GetControlRect(s.View.Controls["SettingList"]));
                 Assert.True(s.Control<HudCheckBox>("Pointer").Checked);
                 Assert.True(s.Control<HudCheckBox>("Mark").Checked);
             }
@@ -86,7 +87,14 @@ namespace Radar.Tests
                 s.AddRule("drudge");
                 s.Create(100, ObjectClass.Monster, "Drudge Skulker");
                 Assert.Contains("[Radar] Detected: Drudge Skulker", s.ChatLines);
-                Assert.Equal(new[] { 100 }, s.Markers());
+                Assert.Empty(s.Markers());
+
+                s.Control<HudCheckBox>("Mark").Checked = true;
+                s.Create(101, ObjectClass.Monster, "Drudge Two");
+                Assert.Equal(new[] { 100, 101 }, s.Markers());
+                s.Core.WorldFilter.Release(100);
+                s.Core.Destroy(101);
+                Assert.Empty(s.Markers());
             }
         }
 
@@ -217,15 +225,18 @@ namespace Radar.Tests
             using (Session s = Session.IxroTro())
             {
                 s.Login();
+                s.Control<HudCheckBox>("Mark").Checked = true;
                 s.AddRule("drudge");
                 s.AddRule("", "Npc");
                 s.Create(100, ObjectClass.Monster, "Drudge A");
                 s.Create(101, ObjectClass.Monster, "Drudge B");
                 s.Create(102, ObjectClass.Npc, "Crier");
+                s.List("DefinedList").ClickCell(0, 4);
                 s.List("SettingList").ClickCell(0, 3);
                 Assert.Equal(new[] { "Npc" }, Saved().Entries.Select(e => e.ObjectClass));
                 Assert.Equal(new[] { "Npc" }, s.Names("SettingList"));
                 Assert.Equal(new[] { "Crier" }, s.Names("DefinedList"));
+                Assert.Equal(new[] { 102 }, s.Markers());
             }
         }
 
@@ -312,10 +323,16 @@ namespace Radar.Tests
             using (Session s = Session.IxroTro())
             {
                 s.Login();
+                s.AddRule("bat");
+                s.Control<HudCheckBox>("Mark").Checked = true;
+                s.Control<HudCheckBox>("Pointer").Checked = true;
+                s.Create(10, ObjectClass.Monster, "Bat");
+                s.List("DefinedList").ClickCell(0, 1);
                 Timer refresher = s.Field<Timer>("Refresher");
                 s.Unload();
                 Assert.True(File.Exists(Path.Combine(Session.Folder, "Setting.xml")));
                 Assert.False(refresher.Enabled);
+                Assert.Empty(s.Core.D3DService.Shown);
                 Assert.DoesNotContain(s.View, VirindiViewService.HudView.OpenViews);
                 Assert.False(s.Core.Say("/radar !Refresh"));
                 s.Create(10, ObjectClass.Monster, "Bat");

@@ -272,7 +272,7 @@ namespace IxroTro.Data
                         AppFunctions.AddChatText(string.Format("Name: {0}", obj.Name));
                         writer.WriteStartElement("Name");
                         // The file value keeps the "Name: " prefix, unlike the other elements.
-                        writer.WriteString(string.Format("Name: {0}", obj.Name == null ? string.Empty : obj.Name));
+                        writer.WriteString(obj.Name == null ? string.Empty : obj.Name);
                         writer.WriteEndElement();
 
                         if (obj.ActiveSpellCount > 0)

@@ -34,7 +34,7 @@ namespace IxroTro.Trackers
                 // below.
                 cClass.AddItem("Any", -1);
                 foreach (ObjectClass oc in Enum.GetValues(typeof(ObjectClass)))
-                { cClass.AddItem(oc.ToString(), oc.GetTypeCode()); }
+                { cClass.AddItem(oc.ToString(), oc); }
 
                 // Runs only after the combo box is filled, so the list is shown already populated
                 // when the form opens.

@@ -102,9 +102,11 @@ namespace IxroTro.Views
                 if (s.X >= 0 && s.Y >= 0) this.View.Location = new Point(s.X, s.Y);
 
                 // Handlers are attached only after the saved size and location are applied, so
-                // restoring them does not write back into the settings.
+                // restoring them does not run the layout once per property; a restored size is
+                // laid out once here.
                 this.View.Resize += new EventHandler(View_Resize);
                 this.View.Moved += new EventHandler(View_Moved);
+                if (s.Width > 0 || s.Height > 0) View_Resize(View, EventArgs.Empty);
             }
             catch (Exception ex)
             {
