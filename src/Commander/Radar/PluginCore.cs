@@ -689,7 +689,7 @@ namespace Commander.Radar
                 }
                 else
                 {
-                    int clickedOnObjectID = int.Parse( ( ( HudStaticText )( ( HudList )sender )[ row ][ 5 ] ).Text );
+                    int clickedOnObjectID = int.Parse( ( ( HudStaticText )list[ row ][ 5 ] ).Text );
                     if ( Core.Actions.IsValidObject( clickedOnObjectID ) )
                     {
                         CoreManager.Current.Actions.SelectItem( clickedOnObjectID );
@@ -792,9 +792,9 @@ namespace Commander.Radar
                 if (guid != 0)
                 {
                     WorldObject obj = CoreManager.Current.WorldFilter[guid];
-                    Entry obj1 = new Entry {Name = obj.Name, ObjectClass = obj.ObjectClass.ToString(), ExactMatch = true};
+                    Entry entry = new Entry {Name = obj.Name, ObjectClass = obj.ObjectClass.ToString(), ExactMatch = true};
                     // The confirmation shows only when AddEntry returns a positive value.
-                    if (DB.AddEntry(obj1) > 0)
+                    if (DB.AddEntry(entry) > 0)
                     {
                         Host.Actions.AddChatText("[Radar] Added: " + obj.Name, 5);
                     }
@@ -859,16 +859,16 @@ namespace Commander.Radar
                     string coord = string.Empty;
                     // Coordinates are shown with one decimal and a compass letter. For example,
                     // NorthSouth -12.34 and EastWest 5.06 become "12.3S, 5.1E".
-                    var _int = obj.Coordinates();
-                    if (_int.NorthSouth >= 0)
-                        coord = string.Format("{0:N1}", _int.NorthSouth) + "N, ";
+                    var coordinates = obj.Coordinates();
+                    if (coordinates.NorthSouth >= 0)
+                        coord = string.Format("{0:N1}", coordinates.NorthSouth) + "N, ";
                     else
-                        coord = string.Format("{0:N1}", (_int.NorthSouth * -1)) + "S, ";
+                        coord = string.Format("{0:N1}", (coordinates.NorthSouth * -1)) + "S, ";
 
-                    if (_int.EastWest >= 0)
-                        coord += string.Format("{0:N1}", _int.EastWest) + "E";
+                    if (coordinates.EastWest >= 0)
+                        coord += string.Format("{0:N1}", coordinates.EastWest) + "E";
                     else
-                        coord += string.Format("{0:N1}", (_int.EastWest * -1)) + "W";
+                        coord += string.Format("{0:N1}", (coordinates.EastWest * -1)) + "W";
 
                     double distance = CoreManager.Current.WorldFilter.Distance(obj.Id, CoreManager.Current.CharacterFilter.Id);
                     // The raw Distance is scaled by 240 before display. For example, 0.05 is shown
@@ -894,7 +894,7 @@ namespace Commander.Radar
                     }
                     row = hl.InsertRow(rowAdded);
 
-                    ((HudPictureBox) row[0]).Image = (ACImage) obj.Icon;
+                    ((HudPictureBox) row[0]).Image = obj.Icon;
                     ((HudStaticText) row[1]).Text = obj.Name;
                     ((HudStaticText) row[2]).Text = coord;
                     ((HudStaticText) row[3]).Text = string.Format("{0:N1}", distance);
@@ -1062,20 +1062,20 @@ namespace Commander.Radar
             try
             {
                 string coord = string.Empty;
-                var _int = obj.Coordinates();
-                if (_int.NorthSouth >= 0)
-                    coord = string.Format("{0:N1}", _int.NorthSouth) + "N, ";
+                var coordinates = obj.Coordinates();
+                if (coordinates.NorthSouth >= 0)
+                    coord = string.Format("{0:N1}", coordinates.NorthSouth) + "N, ";
                 else
-                    coord = string.Format("{0:N1}", (_int.NorthSouth * -1)) + "S, ";
+                    coord = string.Format("{0:N1}", (coordinates.NorthSouth * -1)) + "S, ";
 
-                if (_int.EastWest >= 0)
-                    coord += string.Format("{0:N1}", _int.EastWest) + "E";
+                if (coordinates.EastWest >= 0)
+                    coord += string.Format("{0:N1}", coordinates.EastWest) + "E";
                 else
-                    coord += string.Format("{0:N1}", (_int.EastWest * -1)) + "W";
+                    coord += string.Format("{0:N1}", (coordinates.EastWest * -1)) + "W";
 
                 double distance = CoreManager.Current.WorldFilter.Distance(obj.Id, CoreManager.Current.CharacterFilter.Id);
                 distance *= 240;
-                ((HudPictureBox)row[0]).Image = (ACImage) obj.Icon;
+                ((HudPictureBox)row[0]).Image = obj.Icon;
                 ((HudStaticText)row[1]).Text = obj.Name;
                 ((HudStaticText)row[2]).Text = coord;
                 ((HudStaticText)row[3]).Text = string.Format("{0:N1}", distance);

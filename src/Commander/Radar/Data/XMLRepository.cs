@@ -113,7 +113,7 @@ namespace Commander.Radar.Data {
                 if (File.Exists(this.SettingFile)) {
                     doc.Load(this.SettingFile);
                 }
-                var entriesNode = doc.SelectSingleNode(string.Format("/Settings/Entries"));
+                var entriesNode = doc.SelectSingleNode("/Settings/Entries");
                 // The numeric predicate compares the ID text as a number, so an ID written as "7"
                 // matches Id 7.
                 var deleteNode = doc.SelectSingleNode(string.Format("/Settings/Entries/Entry[ID={0}]", Id));
@@ -182,13 +182,13 @@ namespace Commander.Radar.Data {
                             playersNode.AppendChild(playerNode);
                         }
                         // Get the existing player UI settings
-                        var widthNode = (XmlNode)playerNode.SelectSingleNode("Width");
-                        var heightNode = (XmlNode)playerNode.SelectSingleNode("Height");
-                        var xNode = (XmlNode)playerNode.SelectSingleNode("X");
-                        var yNode = (XmlNode)playerNode.SelectSingleNode("Y");
-                        var usePointerNode = (XmlNode)playerNode.SelectSingleNode("UsePointer");
-                        var useMarkersNode = (XmlNode)playerNode.SelectSingleNode("UseMarkers");
-                        var useAlertsNode = (XmlNode)playerNode.SelectSingleNode("UseAlerts");
+                        var widthNode = playerNode.SelectSingleNode("Width");
+                        var heightNode = playerNode.SelectSingleNode("Height");
+                        var xNode = playerNode.SelectSingleNode("X");
+                        var yNode = playerNode.SelectSingleNode("Y");
+                        var usePointerNode = playerNode.SelectSingleNode("UsePointer");
+                        var useMarkersNode = playerNode.SelectSingleNode("UseMarkers");
+                        var useAlertsNode = playerNode.SelectSingleNode("UseAlerts");
                         // Make sure player UI settings exist
                         if (widthNode == null) {
                             // Each setting node is appended to the root and then moved under the

@@ -170,51 +170,51 @@ namespace Commander.Radar.Views
 				// The settings list widens column 0 instead, leaving 150 pixels for the rest.
 				SettingList.SetColumnWidth(0, vwidth - 150);
 
-				Rectangle r07 = SettingLayout.GetControlRect(ObjClassLbl);
+				Rectangle objClassLblRect = SettingLayout.GetControlRect(ObjClassLbl);
 				// Each settings control keeps its X, width and height from the layout and only its
 				// Y moves, as an offset from the top of the bottom strip, so the strip stays
 				// pinned to the bottom edge while the window grows.
-				SettingLayout.SetControlRect(ObjClassLbl, new Rectangle(r07.X, vheight - sheight + 0, r07.Width, r07.Height));
+				SettingLayout.SetControlRect(ObjClassLbl, new Rectangle(objClassLblRect.X, vheight - sheight + 0, objClassLblRect.Width, objClassLblRect.Height));
 
-				Rectangle r08 = SettingLayout.GetControlRect(ObjClass);
-				SettingLayout.SetControlRect(ObjClass, new Rectangle(r08.X, vheight - sheight + 15, r08.Width, r08.Height));
+				Rectangle objClassRect = SettingLayout.GetControlRect(ObjClass);
+				SettingLayout.SetControlRect(ObjClass, new Rectangle(objClassRect.X, vheight - sheight + 15, objClassRect.Width, objClassRect.Height));
 
-				Rectangle r09 = SettingLayout.GetControlRect(CustomNameTxtLbl);
-				SettingLayout.SetControlRect(CustomNameTxtLbl, new Rectangle(r09.X, vheight - sheight + 35, r09.Width, r09.Height));
+				Rectangle customNameTxtLblRect = SettingLayout.GetControlRect(CustomNameTxtLbl);
+				SettingLayout.SetControlRect(CustomNameTxtLbl, new Rectangle(customNameTxtLblRect.X, vheight - sheight + 35, customNameTxtLblRect.Width, customNameTxtLblRect.Height));
 
-				Rectangle r10 = SettingLayout.GetControlRect(CustomNameTxt);
-				SettingLayout.SetControlRect(CustomNameTxt, new Rectangle(r10.X, vheight - sheight + 50, r10.Width, r10.Height));
+				Rectangle customNameTxtRect = SettingLayout.GetControlRect(CustomNameTxt);
+				SettingLayout.SetControlRect(CustomNameTxt, new Rectangle(customNameTxtRect.X, vheight - sheight + 50, customNameTxtRect.Width, customNameTxtRect.Height));
 
-				Rectangle r11 = SettingLayout.GetControlRect(ExactChk);
+				Rectangle exactChkRect = SettingLayout.GetControlRect(ExactChk);
 				// ExactChk sits on the same band as CustomNameTxt, two pixels lower, so both must
 				// move together.
-				SettingLayout.SetControlRect(ExactChk, new Rectangle(r11.X, vheight - sheight + 52, r11.Width, r11.Height));
+				SettingLayout.SetControlRect(ExactChk, new Rectangle(exactChkRect.X, vheight - sheight + 52, exactChkRect.Width, exactChkRect.Height));
 
-				Rectangle r12 = SettingLayout.GetControlRect(AddSelected);
+				Rectangle addSelectedRect = SettingLayout.GetControlRect(AddSelected);
 				// AddSelected, AddCustom, Rescan and Reload share one row at offset 75; only their
 				// X positions in the layout keep them apart.
-				SettingLayout.SetControlRect(AddSelected, new Rectangle(r12.X, vheight - sheight + 75, r12.Width, r12.Height));
+				SettingLayout.SetControlRect(AddSelected, new Rectangle(addSelectedRect.X, vheight - sheight + 75, addSelectedRect.Width, addSelectedRect.Height));
 
-				Rectangle r13 = SettingLayout.GetControlRect(AddCustom);
-				SettingLayout.SetControlRect(AddCustom, new Rectangle(r13.X, vheight - sheight + 75, r13.Width, r13.Height));
+				Rectangle addCustomRect = SettingLayout.GetControlRect(AddCustom);
+				SettingLayout.SetControlRect(AddCustom, new Rectangle(addCustomRect.X, vheight - sheight + 75, addCustomRect.Width, addCustomRect.Height));
 
-				Rectangle r14 = SettingLayout.GetControlRect(Rescan);
-				SettingLayout.SetControlRect(Rescan, new Rectangle(r14.X, vheight - sheight + 75, r14.Width, r14.Height));
+				Rectangle rescanRect = SettingLayout.GetControlRect(Rescan);
+				SettingLayout.SetControlRect(Rescan, new Rectangle(rescanRect.X, vheight - sheight + 75, rescanRect.Width, rescanRect.Height));
 
-				Rectangle r15 = SettingLayout.GetControlRect(Reload);
-				SettingLayout.SetControlRect(Reload, new Rectangle(r15.X, vheight - sheight + 75, r15.Width, r15.Height));
+				Rectangle reloadRect = SettingLayout.GetControlRect(Reload);
+				SettingLayout.SetControlRect(Reload, new Rectangle(reloadRect.X, vheight - sheight + 75, reloadRect.Width, reloadRect.Height));
 
-				Rectangle r16 = SettingLayout.GetControlRect(Beeper);
-				SettingLayout.SetControlRect(Beeper, new Rectangle(r16.X, vheight - sheight + 100, r16.Width, r16.Height));
+				Rectangle beeperRect = SettingLayout.GetControlRect(Beeper);
+				SettingLayout.SetControlRect(Beeper, new Rectangle(beeperRect.X, vheight - sheight + 100, beeperRect.Width, beeperRect.Height));
 
-				Rectangle r17 = SettingLayout.GetControlRect(Mark);
-				SettingLayout.SetControlRect(Mark, new Rectangle(r17.X, vheight - sheight + 100, r17.Width, r17.Height));
+				Rectangle markRect = SettingLayout.GetControlRect(Mark);
+				SettingLayout.SetControlRect(Mark, new Rectangle(markRect.X, vheight - sheight + 100, markRect.Width, markRect.Height));
 
-				Rectangle r18 = SettingLayout.GetControlRect(Pointer);
-				SettingLayout.SetControlRect(Pointer, new Rectangle(r18.X, vheight - sheight + 118, r18.Width, r18.Height));
+				Rectangle pointerRect = SettingLayout.GetControlRect(Pointer);
+				SettingLayout.SetControlRect(Pointer, new Rectangle(pointerRect.X, vheight - sheight + 118, pointerRect.Width, pointerRect.Height));
 
-				Rectangle r19 = SettingLayout.GetControlRect(Note);
-				SettingLayout.SetControlRect(Note, new Rectangle(r19.X, vheight - sheight + 118, r19.Width, r19.Height));
+				Rectangle noteRect = SettingLayout.GetControlRect(Note);
+				SettingLayout.SetControlRect(Note, new Rectangle(noteRect.X, vheight - sheight + 118, noteRect.Width, noteRect.Height));
 			}   
             catch (Exception ex) 
             { 
@@ -267,8 +267,8 @@ namespace Commander.Radar.Views
                     if (imageStream != null)
                     {
                         // The bitmap is disposed once ACImage has been built from it.
-                        using (Bitmap ffacImage = new Bitmap(imageStream))
-                            icon = new ACImage(ffacImage);
+                        using (Bitmap bitmap = new Bitmap(imageStream))
+                            icon = new ACImage(bitmap);
                     }
                 }
             }             
