@@ -26,8 +26,7 @@ namespace IxroTro
             }
             catch (Exception ex)
             {
-                XMLRepository repo = new XMLRepository();
-                repo.RecordException(ex);
+                new XMLRepository().RecordException(ex);
             }
 
             return name;
@@ -43,24 +42,22 @@ namespace IxroTro
 
             try
             {
-                Assembly assen = typeof(AppFunctions).Assembly;
+                Assembly assembly = typeof(AppFunctions).Assembly;
 
-                using (Stream mg = assen.GetManifestResourceStream("IxroTro.Images.icon.png"))
+                using (Stream stream = assembly.GetManifestResourceStream("IxroTro.Images.icon.png"))
                 {
-                    if (mg != null)
+                    if (stream != null)
                     {
                         // The Bitmap is disposed once the ACImage has been built from it,
                         // including when that construction throws.
-                        Bitmap image = new Bitmap(mg);
-                        try { icon = new ACImage(image); }
-                        finally { if(image != null) image.Dispose(); }
+                        using (Bitmap image = new Bitmap(stream))
+                            icon = new ACImage(image);
                     }
                 }
             }
             catch (Exception ex)
             {
-                XMLRepository repo = new XMLRepository();
-                repo.RecordException(ex);
+                new XMLRepository().RecordException(ex);
             }
 
             return icon;
@@ -77,8 +74,7 @@ namespace IxroTro
             }
             catch (Exception ex)
             {
-                XMLRepository repo = new XMLRepository();
-                repo.RecordException(ex);
+                new XMLRepository().RecordException(ex);
             }
         }
     }

@@ -32,8 +32,8 @@ namespace IxroTro
         /// of being written to chat.
         /// </summary>
         bool Init = false;
-        bool UserMarkers = false;
-        bool UserPointer = false;
+        bool UseMarkers = false;
+        bool UsePointer = false;
 
         Settings MySetting;
         IRepository DB;
@@ -43,7 +43,7 @@ namespace IxroTro
 
         D3DObj PointArrow;
         /// <summary>
-        /// Markers stored by object id. Entries are added only while UserMarkers is on, and turning
+        /// Markers stored by object id. Entries are added only while UseMarkers is on, and turning
         /// markers off disposes everything stored here.
         /// </summary>
         Dictionary<int, D3DObj> Shapes;
@@ -129,8 +129,8 @@ namespace IxroTro
                 Form = new MainView(Host, DB, MySetting);
                 ReloadSetting();
 
-                UserMarkers = MySetting.Markers;
-                UserPointer = MySetting.Pointer;
+                UseMarkers = MySetting.Markers;
+                UsePointer = MySetting.Pointer;
 
                 Core.WorldFilter.CreateObject += new EventHandler<CreateObjectEventArgs>(WorldFilter_CreateObject);
                 Core.WorldFilter.ReleaseObject += new EventHandler<ReleaseObjectEventArgs>(WorldFilter_ReleaseObject);
@@ -188,22 +188,22 @@ namespace IxroTro
         {
             try
             {
-                UserMarkers = Form.Mark.Checked;
-                MySetting.Markers = UserMarkers;
+                UseMarkers = Form.Mark.Checked;
+                MySetting.Markers = UseMarkers;
 
-                if (UserMarkers)
+                if (UseMarkers)
                 {
                     HudList.HudListRowAccessor row = null;
                     for(int i = 0; i < Form.DefinedList.RowCount; i++)
                     {
                         row = Form.DefinedList[i];
-                        HudStaticText getCell = (HudStaticText)row[5];
-                        int id = Convert.ToInt32(getCell.Text);
+                        HudStaticText cell = (HudStaticText)row[5];
+                        int id = Convert.ToInt32(cell.Text);
 
                         if (Core.Actions.IsValidObject(id))
                         {
                             D3DObj d3dobj = Core.D3DService.MarkObjectWithShape(id, D3DShape.VerticalArrow, System.Drawing.Color.LightGreen.ToArgb());
-                            d3dobj.Scale((float)2);
+                            d3dobj.Scale(2f);
                             d3dobj.PBounce = 1;
                             d3dobj.Autoscale = false;
                             d3dobj.HBounce = 1;
@@ -247,10 +247,10 @@ namespace IxroTro
         {
             try
             {
-                UserPointer = Form.Pointer.Checked;
-                MySetting.Pointer = UserPointer;
+                UsePointer = Form.Pointer.Checked;
+                MySetting.Pointer = UsePointer;
 
-                if (!UserPointer)
+                if (!UsePointer)
                 {
                     if (PointArrow != null)
                     {
@@ -425,8 +425,8 @@ namespace IxroTro
                 Host.Actions.AddChatText("[Radar] Plugin Initialized", 5);
                 Init = true;
 
-                foreach(string i in PreFound)
-                    Host.Actions.AddChatText(i, 5);
+                foreach(string message in PreFound)
+                    Host.Actions.AddChatText(message, 5);
 
                 PreFound = null;
             }
@@ -469,18 +469,18 @@ namespace IxroTro
         {
             try
             {
-                HudList getList = (HudList)sender;
+                HudList list = (HudList)sender;
 
                 if (col == 4)
                 {
-                    getList.RemoveRow(row);
+                    list.RemoveRow(row);
                 }
 
                 else
                 {
                     // Int32.Parse throws on a cell that isn't numeric. The exception is logged and
                     // nothing is selected.
-                    int id = Int32.Parse(((HudStaticText)(getList[row][5])).Text);
+                    int id = Int32.Parse(((HudStaticText)(list[row][5])).Text);
 
                     if (Core.Actions.IsValidObject(id))
                     {
@@ -491,7 +491,7 @@ namespace IxroTro
                         if (PointArrow != null)
                             PointArrow.Dispose();
 
-                        if (UserPointer)
+                        if (UsePointer)
                         {
                             PointArrow = Core.D3DService.PointToObject(id, System.Drawing.Color.Red.ToArgb());
                             LastSelected = id;
@@ -517,7 +517,7 @@ namespace IxroTro
             {
                 if (col == 3)
                 {
-                    HudList getList = (HudList)sender;
+                    HudList list = (HudList)sender;
                     int id = Int32.Parse(((HudStaticText)(Form.SettingList[row][4])).Text);
                     Entry selected = null;
 
@@ -528,7 +528,7 @@ namespace IxroTro
                     // If no entry has this ID, selected is null and List.Remove(null) removes
                     // nothing. The row is still removed and the settings are still saved.
                     MySetting.Entries.Remove(selected);
-                    getList.RemoveRow(row);
+                    list.RemoveRow(row);
                     DB.SaveSetting(MySetting);
                     // Drops DefinedList rows that no longer match any remaining rule.
                     Refresh();
@@ -658,9 +658,9 @@ namespace IxroTro
                 for (int i = 0; i < hl.RowCount; i++)
                 {
                     row = hl[i];
-                    HudStaticText getCell = (HudStaticText)row[5];
+                    HudStaticText cell = (HudStaticText)row[5];
 
-                    if (Convert.ToInt32(getCell.Text) == obj.Id)
+                    if (Convert.ToInt32(cell.Text) == obj.Id)
                     {
                         alreadyExists = true;
                         break;
@@ -692,11 +692,11 @@ namespace IxroTro
                     double distance = CoreManager.Current.WorldFilter.Distance(obj.Id, CoreManager.Current.CharacterFilter.Id);
 
                     row = hl.AddRow();
-                    ((HudPictureBox)row[0]).Image = (ACImage)obj.Icon;
+                    ((HudPictureBox)row[0]).Image = obj.Icon;
                     ((HudStaticText)row[1]).Text = obj.Name;
                     ((HudStaticText)row[2]).Text = coords;
                     ((HudStaticText)row[3]).Text = String.Format("{0:N1}", distance);
-                    ((HudPictureBox)row[4]).Image = (ACImage)0x6000008;
+                    ((HudPictureBox)row[4]).Image = 0x6000008;
                     ((HudStaticText)row[5]).Text = obj.Id.ToString();
                     ((HudStaticText)row[5]).Visible = false;
 
@@ -711,10 +711,10 @@ namespace IxroTro
                             PreFound.Add("[Radar] Detected: " + obj.Name);
 
                         // The marker is made and stored in Shapes only while markers are on.
-                        if (UserMarkers && !Shapes.ContainsKey(obj.Id))
+                        if (UseMarkers && !Shapes.ContainsKey(obj.Id))
                         {
                             D3DObj d3dobj = Core.D3DService.MarkObjectWithShape(obj.Id, D3DShape.VerticalArrow, System.Drawing.Color.LightGreen.ToArgb());
-                            d3dobj.Scale((float)2);
+                            d3dobj.Scale(2f);
                             d3dobj.PBounce = 1;
                             d3dobj.Autoscale = false;
                             d3dobj.HBounce = 1;
@@ -753,9 +753,9 @@ namespace IxroTro
                     for (int i = 0; i < hl.RowCount; i++)
                     {
                         row = hl[i];
-                        HudStaticText getCell = (HudStaticText)row[5];
+                        HudStaticText cell = (HudStaticText)row[5];
 
-                        if (Convert.ToInt32(getCell.Text) == obj.Id)
+                        if (Convert.ToInt32(cell.Text) == obj.Id)
                         {
                             bool good = false;
 
@@ -807,9 +807,9 @@ namespace IxroTro
                 for (int i = hl.RowCount - 1; i >= 0; i--)
                 {
                     row = hl[i];
-                    HudStaticText getCell = (HudStaticText)row[5];
+                    HudStaticText cell = (HudStaticText)row[5];
 
-                    if (Convert.ToInt32(getCell.Text) == id)
+                    if (Convert.ToInt32(cell.Text) == id)
                         hl.RemoveRow(i);
                 }
             }
@@ -845,11 +845,11 @@ namespace IxroTro
                     coords += String.Format("{0:N1}", (coordinates.EastWest * -1)) + "W";
 
                 double distance = CoreManager.Current.WorldFilter.Distance(obj.Id, CoreManager.Current.CharacterFilter.Id);
-                ((HudPictureBox)row[0]).Image = (ACImage)obj.Icon;
+                ((HudPictureBox)row[0]).Image = obj.Icon;
                 ((HudStaticText)row[1]).Text = obj.Name;
                 ((HudStaticText)row[2]).Text = coords;
                 ((HudStaticText)row[3]).Text = String.Format("{0:N1}", distance);
-                ((HudPictureBox)row[4]).Image = (ACImage)0x6000008;
+                ((HudPictureBox)row[4]).Image = 0x6000008;
                 ((HudStaticText)row[5]).Text = obj.Id.ToString();
                 ((HudStaticText)row[5]).Visible = false;
             }
@@ -934,7 +934,7 @@ namespace IxroTro
                     ((HudStaticText)row[0]).Text = string.IsNullOrEmpty(entry.Name) ? "Any" : entry.Name;
                     ((HudStaticText)row[1]).Text = string.IsNullOrEmpty(entry.ObjectClass) ? "Any" : entry.ObjectClass;
                     ((HudStaticText)row[2]).Text = entry.ExactMatch ? "E" : string.Empty;
-                    ((HudPictureBox)row[3]).Image = (ACImage)0x6000008;
+                    ((HudPictureBox)row[3]).Image = 0x6000008;
                     ((HudStaticText)row[4]).Text = entry.ID.ToString();
                     ((HudStaticText)row[4]).Visible = false;
                 }
@@ -962,8 +962,8 @@ namespace IxroTro
                 {
                     bool remove = true;
                     row = Form.DefinedList[i];
-                    HudStaticText getCell = (HudStaticText)row[5];
-                    int id = Convert.ToInt32(getCell.Text);
+                    HudStaticText cell = (HudStaticText)row[5];
+                    int id = Convert.ToInt32(cell.Text);
 
                     if (Core.Actions.IsValidObject(id))
                     {
@@ -992,8 +992,8 @@ namespace IxroTro
                 {
                     bool remove = true;
                     row = Form.MonsterList[i];
-                    HudStaticText getCell = (HudStaticText)row[5];
-                    int id = Convert.ToInt32(getCell.Text);
+                    HudStaticText cell = (HudStaticText)row[5];
+                    int id = Convert.ToInt32(cell.Text);
 
                     if (Core.Actions.IsValidObject(id))
                     {
@@ -1014,8 +1014,8 @@ namespace IxroTro
                 {
                     bool remove = true;
                     row = Form.CorpseList[i];
-                    HudStaticText getCell = (HudStaticText)row[5];
-                    int id = Convert.ToInt32(getCell.Text);
+                    HudStaticText cell = (HudStaticText)row[5];
+                    int id = Convert.ToInt32(cell.Text);
 
                     if (Core.Actions.IsValidObject(id))
                     {
@@ -1036,8 +1036,8 @@ namespace IxroTro
                 {
                     bool remove = true;
                     row = Form.PortalList[i];
-                    HudStaticText getCell = (HudStaticText)row[5];
-                    int id = Convert.ToInt32(getCell.Text);
+                    HudStaticText cell = (HudStaticText)row[5];
+                    int id = Convert.ToInt32(cell.Text);
 
                     if (Core.Actions.IsValidObject(id))
                     {
@@ -1058,8 +1058,8 @@ namespace IxroTro
                 {
                     bool remove = true;
                     row = Form.NPCList[i];
-                    HudStaticText getCell = (HudStaticText)row[5];
-                    int id = Convert.ToInt32(getCell.Text);
+                    HudStaticText cell = (HudStaticText)row[5];
+                    int id = Convert.ToInt32(cell.Text);
 
                     if (Core.Actions.IsValidObject(id))
                     {
@@ -1080,8 +1080,8 @@ namespace IxroTro
                 {
                     bool remove = true;
                     row = Form.PlayerList[i];
-                    HudStaticText getCell = (HudStaticText)row[5];
-                    int id = Convert.ToInt32(getCell.Text);
+                    HudStaticText cell = (HudStaticText)row[5];
+                    int id = Convert.ToInt32(cell.Text);
 
                     if (Core.Actions.IsValidObject(id))
                     {

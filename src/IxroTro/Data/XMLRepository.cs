@@ -121,24 +121,24 @@ namespace IxroTro.Data
                         // chain, so the BaseException block appears only for wrapped exceptions.
                         if (!ex.Equals(ex.GetBaseException()))
                         {
-                            Exception bEx = ex.GetBaseException();
+                            Exception baseException = ex.GetBaseException();
 
                             writer.WriteStartElement("BaseException");
 
                             writer.WriteStartElement("HelpLink");
-                            writer.WriteString(bEx.HelpLink == null ? string.Empty : bEx.HelpLink.Trim());
+                            writer.WriteString(baseException.HelpLink == null ? string.Empty : baseException.HelpLink.Trim());
                             writer.WriteEndElement();
 
                             writer.WriteStartElement("Message");
-                            writer.WriteString(bEx.Message == null ? string.Empty : bEx.Message.Trim());
+                            writer.WriteString(baseException.Message == null ? string.Empty : baseException.Message.Trim());
                             writer.WriteEndElement();
 
                             writer.WriteStartElement("Source");
-                            writer.WriteString(bEx.Source == null ? string.Empty : bEx.Source.Trim());
+                            writer.WriteString(baseException.Source == null ? string.Empty : baseException.Source.Trim());
                             writer.WriteEndElement();
 
                             writer.WriteStartElement("StackTrace");
-                            writer.WriteString(bEx.StackTrace == null ? string.Empty : bEx.StackTrace.Trim());
+                            writer.WriteString(baseException.StackTrace == null ? string.Empty : baseException.StackTrace.Trim());
                             writer.WriteEndElement();
 
                             writer.WriteEndElement();
@@ -271,7 +271,6 @@ namespace IxroTro.Data
 
                         AppFunctions.AddChatText(string.Format("Name: {0}", obj.Name));
                         writer.WriteStartElement("Name");
-                        // The file value keeps the "Name: " prefix, unlike the other elements.
                         writer.WriteString(obj.Name == null ? string.Empty : obj.Name);
                         writer.WriteEndElement();
 

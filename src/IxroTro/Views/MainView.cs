@@ -32,21 +32,20 @@ namespace IxroTro.Views
 
         Decal.Adapter.Wrappers.PluginHost Host;
         IxroTro.Data.IRepository DB;
-        IxroTro.Data.Settings s;
+        IxroTro.Data.Settings settings;
 
-        public MainView(Decal.Adapter.Wrappers.PluginHost h, IxroTro.Data.IRepository r, IxroTro.Data.Settings s)
+        public MainView(Decal.Adapter.Wrappers.PluginHost h, IxroTro.Data.IRepository r, IxroTro.Data.Settings settings)
         {
             try
             {
                 Host = h;
                 DB = r;
-                this.s = s;
+                this.settings = settings;
 
-                VirindiViewService.XMLParsers.Decal3XMLParser xp = new VirindiViewService.XMLParsers.Decal3XMLParser();
+                VirindiViewService.XMLParsers.Decal3XMLParser parser = new VirindiViewService.XMLParsers.Decal3XMLParser();
 
-                xp.ParseFromResource("IxroTro.Views.MainView.xml", out properties, out controls);
+                parser.ParseFromResource("IxroTro.Views.MainView.xml", out properties, out controls);
 
-                System.Reflection.Assembly asm = this.GetType().Assembly;
                 properties.Title = AppFunctions.GetPluginName();
                 properties.Icon = AppFunctions.GetIcon();
                 View = new HudView(properties, controls);
@@ -90,23 +89,23 @@ namespace IxroTro.Views
 
                 // Checkbox states are set before the event handlers are attached, so restoring
                 // them does not run resize or move code.
-                Mark.Checked = s.Markers;
-                Pointer.Checked = s.Pointer;
+                Mark.Checked = settings.Markers;
+                Pointer.Checked = settings.Pointer;
 
                 // Zero or negative saved sizes are treated as unset and leave the size from the
                 // XML layout.
-                if (s.Width > 0) this.View.Width = s.Width;
-                if (s.Height > 0) this.View.Height = s.Height;
+                if (settings.Width > 0) this.View.Width = settings.Width;
+                if (settings.Height > 0) this.View.Height = settings.Height;
                 // A negative X or Y means no saved position, so the view keeps its default
                 // placement; both must be non-negative to move it.
-                if (s.X >= 0 && s.Y >= 0) this.View.Location = new Point(s.X, s.Y);
+                if (settings.X >= 0 && settings.Y >= 0) this.View.Location = new Point(settings.X, settings.Y);
 
                 // Handlers are attached only after the saved size and location are applied, so
                 // restoring them does not run the layout once per property; a restored size is
                 // laid out once here.
                 this.View.Resize += new EventHandler(View_Resize);
                 this.View.Moved += new EventHandler(View_Moved);
-                if (s.Width > 0 || s.Height > 0) View_Resize(View, EventArgs.Empty);
+                if (settings.Width > 0 || settings.Height > 0) View_Resize(View, EventArgs.Empty);
             }
             catch (Exception ex)
             {
@@ -122,8 +121,8 @@ namespace IxroTro.Views
         {
             try
             {
-                s.X = this.View.Location.X;
-                s.Y = this.View.Location.Y;
+                settings.X = this.View.Location.X;
+                settings.Y = this.View.Location.Y;
             }
             catch (Exception ex)
             {
@@ -140,12 +139,12 @@ namespace IxroTro.Views
                 // happens elsewhere.
                 int width = View.Width;
                 int height = View.Height;
-                s.Width = width;
-                s.Height = height;
+                settings.Width = width;
+                settings.Height = height;
                 // Height reserved at the bottom of the settings tab for the add and toggle
                 // controls; the settings list gets the rest. At a height of 225 the list is 75
                 // tall and the controls start at y 75.
-                int OPH = 150;
+                int settingsHeight = 150;
 
                 Wrapper.SetControlRect(Tabs, new System.Drawing.Rectangle(0, 0, width, height));
                 DefinedLayout.SetControlRect(DefinedList, new System.Drawing.Rectangle(0, 0, width, height));
@@ -154,7 +153,7 @@ namespace IxroTro.Views
                 PortalLayout.SetControlRect(PortalList, new System.Drawing.Rectangle(0, 0, width, height));
                 NPCLayout.SetControlRect(NPCList, new System.Drawing.Rectangle(0, 0, width, height));
                 PlayerLayout.SetControlRect(PlayerList, new System.Drawing.Rectangle(0, 0, width, height));
-                SettingLayout.SetControlRect(SettingList, new System.Drawing.Rectangle(0, 0, width, height - OPH));
+                SettingLayout.SetControlRect(SettingList, new System.Drawing.Rectangle(0, 0, width, height - settingsHeight));
                 // Column 1 takes the width left after the fixed columns; at the minimum width of
                 // 327 it is 137.
                 DefinedList.SetColumnWidth(1, width - 190);
@@ -167,36 +166,36 @@ namespace IxroTro.Views
                 SettingList.SetColumnWidth(0, width - 150);
 
                 // Each settings control keeps its X, width and height from the layout and only its
-                // Y is recomputed as an offset from height - OPH, so the block stays pinned to the
+                // Y is recomputed as an offset from height - settingsHeight, so the block stays pinned to the
                 // bottom edge.
-                System.Drawing.Rectangle ro = SettingLayout.GetControlRect(ObjClassLbl);
-                SettingLayout.SetControlRect(ObjClassLbl, new System.Drawing.Rectangle(ro.X, height - OPH, ro.Width, ro.Height));
-                ro = SettingLayout.GetControlRect(ObjClass);
-                SettingLayout.SetControlRect(ObjClass, new System.Drawing.Rectangle(ro.X, height - OPH + 15, ro.Width, ro.Height));
-                ro = SettingLayout.GetControlRect(CustomNameTxtLbl);
-                SettingLayout.SetControlRect(CustomNameTxtLbl, new System.Drawing.Rectangle(ro.X, height - OPH + 35, ro.Width, ro.Height));
-                ro = SettingLayout.GetControlRect(CustomNameTxt);
-                SettingLayout.SetControlRect(CustomNameTxt, new System.Drawing.Rectangle(ro.X, height - OPH + 50, ro.Width, ro.Height));
-                ro = SettingLayout.GetControlRect(ExactChk);
+                System.Drawing.Rectangle rect = SettingLayout.GetControlRect(ObjClassLbl);
+                SettingLayout.SetControlRect(ObjClassLbl, new System.Drawing.Rectangle(rect.X, height - settingsHeight, rect.Width, rect.Height));
+                rect = SettingLayout.GetControlRect(ObjClass);
+                SettingLayout.SetControlRect(ObjClass, new System.Drawing.Rectangle(rect.X, height - settingsHeight + 15, rect.Width, rect.Height));
+                rect = SettingLayout.GetControlRect(CustomNameTxtLbl);
+                SettingLayout.SetControlRect(CustomNameTxtLbl, new System.Drawing.Rectangle(rect.X, height - settingsHeight + 35, rect.Width, rect.Height));
+                rect = SettingLayout.GetControlRect(CustomNameTxt);
+                SettingLayout.SetControlRect(CustomNameTxt, new System.Drawing.Rectangle(rect.X, height - settingsHeight + 50, rect.Width, rect.Height));
+                rect = SettingLayout.GetControlRect(ExactChk);
                 // ExactChk sits two pixels below the text box so it lines up with it on the same
                 // row.
-                SettingLayout.SetControlRect(ExactChk, new System.Drawing.Rectangle(ro.X, height - OPH + 52, ro.Width, ro.Height));
-                ro = SettingLayout.GetControlRect(AddSelected);
+                SettingLayout.SetControlRect(ExactChk, new System.Drawing.Rectangle(rect.X, height - settingsHeight + 52, rect.Width, rect.Height));
+                rect = SettingLayout.GetControlRect(AddSelected);
                 // The four buttons share one row; their X positions from the layout keep them
                 // apart.
-                SettingLayout.SetControlRect(AddSelected, new System.Drawing.Rectangle(ro.X, height - OPH + 75, ro.Width, ro.Height));
-                ro = SettingLayout.GetControlRect(AddCustom);
-                SettingLayout.SetControlRect(AddCustom, new System.Drawing.Rectangle(ro.X, height - OPH + 75, ro.Width, ro.Height));
-                ro = SettingLayout.GetControlRect(Rescan);
-                SettingLayout.SetControlRect(Rescan, new System.Drawing.Rectangle(ro.X, height - OPH + 75, ro.Width, ro.Height));
-                ro = SettingLayout.GetControlRect(Reload);
-                SettingLayout.SetControlRect(Reload, new System.Drawing.Rectangle(ro.X, height - OPH + 75, ro.Width, ro.Height));
-                ro = SettingLayout.GetControlRect(Pointer);
-                SettingLayout.SetControlRect(Pointer, new System.Drawing.Rectangle(ro.X, height - OPH + 100, ro.Width, ro.Height));
-                ro = SettingLayout.GetControlRect(Mark);
-                SettingLayout.SetControlRect(Mark, new System.Drawing.Rectangle(ro.X, height - OPH + 100, ro.Width, ro.Height));
-                ro = SettingLayout.GetControlRect(Note);
-                SettingLayout.SetControlRect(Note, new System.Drawing.Rectangle(ro.X, height - OPH + 118, ro.Width, ro.Height));
+                SettingLayout.SetControlRect(AddSelected, new System.Drawing.Rectangle(rect.X, height - settingsHeight + 75, rect.Width, rect.Height));
+                rect = SettingLayout.GetControlRect(AddCustom);
+                SettingLayout.SetControlRect(AddCustom, new System.Drawing.Rectangle(rect.X, height - settingsHeight + 75, rect.Width, rect.Height));
+                rect = SettingLayout.GetControlRect(Rescan);
+                SettingLayout.SetControlRect(Rescan, new System.Drawing.Rectangle(rect.X, height - settingsHeight + 75, rect.Width, rect.Height));
+                rect = SettingLayout.GetControlRect(Reload);
+                SettingLayout.SetControlRect(Reload, new System.Drawing.Rectangle(rect.X, height - settingsHeight + 75, rect.Width, rect.Height));
+                rect = SettingLayout.GetControlRect(Pointer);
+                SettingLayout.SetControlRect(Pointer, new System.Drawing.Rectangle(rect.X, height - settingsHeight + 100, rect.Width, rect.Height));
+                rect = SettingLayout.GetControlRect(Mark);
+                SettingLayout.SetControlRect(Mark, new System.Drawing.Rectangle(rect.X, height - settingsHeight + 100, rect.Width, rect.Height));
+                rect = SettingLayout.GetControlRect(Note);
+                SettingLayout.SetControlRect(Note, new System.Drawing.Rectangle(rect.X, height - settingsHeight + 118, rect.Width, rect.Height));
             }
             catch (Exception ex)
             {
