@@ -120,7 +120,6 @@ namespace IxroTro.Trackers
         {
             try
             {
-                HudList hList = (HudList)sender;
                 // The ID is parsed from CorpseList's hidden column for the clicked row.
                 int id = Int32.Parse(((HudStaticText)CorpseList[row][3]).Text);
                 CoreManager.Current.Actions.SelectItem(id);

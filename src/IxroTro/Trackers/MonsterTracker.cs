@@ -121,7 +121,6 @@ namespace IxroTro.Trackers
         {
             try
             {
-                HudList hList = (HudList)sender;
                 // Any bad row index or ID text is logged by the catch below, and nothing is
                 // selected.
                 int id = Int32.Parse(((HudStaticText)MonsterList[row][3]).Text);

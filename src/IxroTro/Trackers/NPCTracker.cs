@@ -51,13 +51,13 @@ namespace IxroTro.Trackers
                 if (obj.ObjClass == ObjectClass.Npc)
                 {
                     Boolean found = false;
-                    HudList.HudListRowAccessor curPlayer = null;
+                    HudList.HudListRowAccessor curNPC = null;
                     for (int i = 0; i < NPCList.RowCount; i++)
                     {
-                        curPlayer = NPCList[i];
+                        curNPC = NPCList[i];
                         // Rows are matched by the decimal text of the ID in the hidden column, so
                         // this must use the same formatting as the row is written with.
-                        if (((HudStaticText)curPlayer[3]).Text.Equals(obj.ID.ToString()))
+                        if (((HudStaticText)curNPC[3]).Text.Equals(obj.ID.ToString()))
                         {
                             found = true;
                             break;
@@ -75,12 +75,12 @@ namespace IxroTro.Trackers
                         else { loc = string.Format("{0:N1}", obj.Y * -1) + "S, "; }
                         if (obj.X >= 0) { loc = loc + string.Format("{0:N1}", obj.X) + "E"; }
                         else { loc = loc + string.Format("{0:N1}", obj.X * -1) + "W"; }
-                        curPlayer = NPCList.AddRow();
-                        ((HudPictureBox)curPlayer[0]).Image = obj.Icon;
-                        ((HudStaticText)curPlayer[1]).Text = obj.Name;
-                        ((HudStaticText)curPlayer[2]).Text = loc;
-                        ((HudStaticText)curPlayer[3]).Text = obj.ID.ToString();
-                        ((HudStaticText)curPlayer[3]).Visible = false;
+                        curNPC = NPCList.AddRow();
+                        ((HudPictureBox)curNPC[0]).Image = obj.Icon;
+                        ((HudStaticText)curNPC[1]).Text = obj.Name;
+                        ((HudStaticText)curNPC[2]).Text = loc;
+                        ((HudStaticText)curNPC[3]).Text = obj.ID.ToString();
+                        ((HudStaticText)curNPC[3]).Visible = false;
                     }
                 }
                 else
@@ -100,8 +100,8 @@ namespace IxroTro.Trackers
             {
                 for (int i = 0; i < NPCList.RowCount; i++)
                 {
-                    HudList.HudListRowAccessor curPlayer = NPCList[i];
-                    if (((HudStaticText)curPlayer[3]).Text.Equals(obj.ID.ToString()))
+                    HudList.HudListRowAccessor curNPC = NPCList[i];
+                    if (((HudStaticText)curNPC[3]).Text.Equals(obj.ID.ToString()))
                     {
                         // Stops at the first match, because only one row per ID is ever added.
                         NPCList.RemoveRow(i);
@@ -120,7 +120,6 @@ namespace IxroTro.Trackers
         {
             try
             {
-                HudList hList = (HudList)sender;
                 // The row is looked up in NPCList, not in the sender; a text that cannot be parsed
                 // ends in the catch below.
                 int id = Int32.Parse(((HudStaticText)NPCList[row][3]).Text);

@@ -7,7 +7,6 @@ using Decal.Adapter.Wrappers;
 
 using IxroTro.Data;
 using VirindiViewService.Controls;
-using static IxroTro.Trackers.ObjectTracker;
 
 namespace IxroTro.Trackers
 {

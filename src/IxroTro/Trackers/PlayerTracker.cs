@@ -119,7 +119,6 @@ namespace IxroTro.Trackers
         {
             try
             {
-                HudList hList = (HudList)sender;
                 // The ID is read from PlayerList's own row, and the sender is not used for this.
                 int id = Int32.Parse(((HudStaticText)PlayerList[row][3]).Text);
                 CoreManager.Current.Actions.SelectItem(id);

@@ -57,7 +57,7 @@ namespace IxroTro.Trackers
             try
             {
                 //Check to see if it's a portal...
-                if (((int)obj.ObjClass) == (int)ObjectClass.Portal)
+                if (obj.ObjClass == ObjectClass.Portal)
                 {
                     //This is used to tell whether the object is already in the listview
                     bool exists = false;
@@ -152,7 +152,6 @@ namespace IxroTro.Trackers
         {
             try
             {
-                HudList hl = (HudList)sender;
                 // Reads the ID back from the hidden column so the game can select that object.
                 int objectID = int.Parse(((HudStaticText)PortalList[row][3]).Text);
 

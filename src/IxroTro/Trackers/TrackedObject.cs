@@ -67,8 +67,7 @@ namespace IxroTro.Trackers
                 // The exception is recorded through a newly created XML repository because this
                 // class holds no repository of its own. Fields not yet assigned keep their
                 // defaults.
-                XMLRepository r_xml = new XMLRepository();
-                r_xml.RecordException(ex);
+                new XMLRepository().RecordException(ex);
                 CoreManager.Current.Actions.AddChatText("[Radar]: Exception: " + ex.Message, 5);
             }
         }
@@ -96,8 +95,7 @@ namespace IxroTro.Trackers
             }
             catch (System.Exception ex)
             {
-                XMLRepository r_xml = new XMLRepository();
-                r_xml.RecordException(ex);
+                new XMLRepository().RecordException(ex);
                 CoreManager.Current.Actions.AddChatText("[Radar]: Exception: " + ex.Message, 5);
             }
             return ret;
@@ -119,8 +117,7 @@ namespace IxroTro.Trackers
             }
             catch (System.Exception ex)
             {
-                XMLRepository r_xml = new XMLRepository();
-                r_xml.RecordException(ex);
+                new XMLRepository().RecordException(ex);
                 CoreManager.Current.Actions.AddChatText("[Radar]: Exception: " + ex.Message, 5);
                 return -1;
             }

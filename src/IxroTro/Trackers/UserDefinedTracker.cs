@@ -19,7 +19,7 @@ namespace IxroTro.Trackers
         private ObjectTracker Tracker;
         private HudList DefinedList;
         private IRepository DB;
-        private Settings Se;
+        private Settings MySetting;
 
         /// <summary>
         /// Entry point for the user-defined tracker sub-module. Tracks objects that match the user's entries.
@@ -34,7 +34,7 @@ namespace IxroTro.Trackers
                 this.Tracker = Tracker;
                  DefinedList = list;
                  DB = r;
-                 Se = s;
+                 MySetting = s;
 
                 //Add the trackers event handlers
                 this.Tracker.ObjectChanged += new Action<TrackedObject>(Tracker_Update);
@@ -136,7 +136,7 @@ namespace IxroTro.Trackers
             try
             {
                 //Check to see if the object in question matches one of the user-defined tracker entries...
-                foreach (Entry entry in Se.Entries)
+                foreach (Entry entry in MySetting.Entries)
                 {
                     if (!string.IsNullOrEmpty(entry.Name))
                     {
@@ -222,7 +222,6 @@ namespace IxroTro.Trackers
         {
             try
             {
-                HudList hl = (HudList)sender;
                 // The object ID is read back from the hidden column rather than taken from the
                 // sender. It parses back because it was written there with int.ToString.
                 int objectID = int.Parse(((HudStaticText)DefinedList[row][3]).Text);
