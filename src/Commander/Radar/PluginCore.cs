@@ -638,8 +638,7 @@ namespace Commander.Radar
                 }
                 catch (Exception ex)
                 {
-                    var repository = new XMLRepository();
-                    repository.RecordException(ex);
+                    new XMLRepository().RecordException(ex);
                 }
 
                 // After this, Init is true and AddWorldObject never touches PreFound again.
